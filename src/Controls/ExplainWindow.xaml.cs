@@ -123,8 +123,7 @@ public partial class ExplainWindow : Window
         try
         {
             text = await TranslationService.TranslateTextAsync(
-                "No hay voz instalada para este idioma.",
-                maintenanceIfBusy: null);
+                "No hay voz instalada para este idioma.");
         }
         catch
         {

@@ -205,7 +205,7 @@ public partial class MinersView : UserControl
         StateBadge.SetResourceReference(Border.BackgroundProperty, backgroundKey);
         StateBadge.SetResourceReference(Border.BorderBrushProperty, dotKey);
         StateBadge.BorderThickness = new Thickness(1);
-        StateDot.SetResourceReference(System.Windows.Shapes.Shape.FillProperty, dotKey);
+        StateDot.SetResourceReference(Border.BackgroundProperty, dotKey);
     }
 
     private void UpdateControlAvailability(bool serviceRunning, bool portsAvailable)

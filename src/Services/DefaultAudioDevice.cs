@@ -1,0 +1,63 @@
+using NAudio.CoreAudioApi;
+
+namespace Ralvedor.UI.Next.Services;
+
+public sealed record AudioEndpointInfo(string Name, double Volume, bool IsAudible);
+
+/// <summary>
+/// The default render endpoint through Core Audio. Where it cannot be read (not Windows,
+/// no device), the device counts as audible with no name, so speech is still tried.
+/// </summary>
+internal static class DefaultAudioDevice
+{
+    public static AudioEndpointInfo Read()
+    {
+        try
+        {
+            using var enumerator = new MMDeviceEnumerator();
+            using var device = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
+            var endpoint = device.AudioEndpointVolume;
+            double volume = endpoint.MasterVolumeLevelScalar;
+            return new AudioEndpointInfo(device.FriendlyName ?? string.Empty, volume, !endpoint.Mute && volume > 0);
+        }
+        catch
+        {
+            return new AudioEndpointInfo(string.Empty, 1, true);
+        }
+    }
+
+    /// <summary>Unmutes the default device and raises a zero volume.</summary>
+    public static bool MakeAudible()
+    {
+        try
+        {
+            using var enumerator = new MMDeviceEnumerator();
+            using var device = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
+            var endpoint = device.AudioEndpointVolume;
+            endpoint.Mute = false;
+            if (endpoint.MasterVolumeLevelScalar <= 0)
+            {
+                endpoint.MasterVolumeLevelScalar = 0.5f;
+            }
+            return true;
+        }
+        catch
+        {
+            return false;
+        }
+    }
+
+    public static string? RenderDeviceName()
+    {
+        try
+        {
+            using var enumerator = new MMDeviceEnumerator();
+            using var device = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
+            return device.FriendlyName;
+        }
+        catch
+        {
+            return null;
+        }
+    }
+}
