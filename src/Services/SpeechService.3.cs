@@ -17,7 +17,7 @@ internal static partial class SpeechService
         // 1) Description の完全一致(大文字小文字無視)
         for (int i = 0; i < count; i++)
         {
-            if (string.Equals(outputs[i].Description.Trim(), want, StringComparison.OrdinalIgnoreCase)) return i;
+            if (string.Equals(Description(outputs[i]).Trim(), want, StringComparison.OrdinalIgnoreCase)) return i;
         }
 
         // 2) デバイス名(括弧前)の一致。仮想の出力は除き、候補が 1 件のときだけ採用する。
@@ -28,8 +28,8 @@ internal static partial class SpeechService
         var byHead = new List<int>();
         for (int i = 0; i < count; i++)
         {
-            var desc = outputs[i].Description;
-            if (string.Equals(HeadOf(desc), head, StringComparison.OrdinalIgnoreCase) && !desc.IsVirtual) byHead.Add(i);
+            string desc = Description(outputs[i]);
+            if (string.Equals(HeadOf(desc), head, StringComparison.OrdinalIgnoreCase) && !IsVirtual(desc)) byHead.Add(i);
         }
         // No match and several matches both fall back to the default output.
         return byHead.Count == 1 ? byHead[0] : -1;

@@ -287,6 +287,8 @@ internal static partial class SpeechService
     {
         var type = Type.GetTypeFromProgID("SAPI.SpVoice");
         // Null when SAPI is not registered on this machine.
-        return type is null ? null : Activator.CreateInstance(type);
+        var voice = type is null ? null : Activator.CreateInstance(type);
+        if (voice is not null) SelectAudioOutput(voice);
+        return voice;
     }
 }
