@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IO;
+using Ralvedor.Stubs.Backend;
 using Ralvedor.Stubs.LocalService;
 using Ralvedor.UI.Next.Services;
 
@@ -7,21 +8,10 @@ namespace Ralvedor.UI.Next.Tests;
 
 public class LocalServiceTests
 {
-    private static readonly string MinerStandIn =
+    internal static readonly string MinerStandIn =
         Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "xmrig.exe" : "xmrig");
 
-    private static (int Control, int Listen) ServicePorts()
-    {
-        var control = TestPorts.FreeUdp();
-        var listen = TestPorts.FreeUdp();
-        while (listen == control)
-        {
-            listen = TestPorts.FreeUdp();
-        }
-        return (control, listen);
-    }
-
-    private static async Task<bool> WaitUntil(Func<bool> condition, TimeSpan limit)
+    internal static async Task<bool> WaitUntil(Func<bool> condition, TimeSpan limit)
     {
         var clock = Stopwatch.StartNew();
         while (!condition())
@@ -36,20 +26,32 @@ public class LocalServiceTests
     }
 
     [Fact]
-    public async Task MinerStartedThroughTheServiceReportsItsRateAndPausesAndStops()
+    public async Task MiningStartedThroughBackendAndServiceReportsItsRateAndPausesAndStops()
     {
-        var (control, listen) = ServicePorts();
-        var apiPort = TestPorts.FreeTcp();
-        var config = Path.Combine(Path.GetTempPath(), "ralvedor-config-" + Guid.NewGuid().ToString("N") + ".json");
-        File.WriteAllText(config, "{\"pools\":[{\"url\":\"pool.test:3333\",\"user\":\"t\",\"pass\":\"ana\",\"rig-id\":\"PRJ-1\"}]}");
+        var (control, listen) = TestPorts.ServicePorts();
+        var folder = Path.Combine(Path.GetTempPath(), "ralvedor-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        var projects = Path.Combine(folder, "projects.json");
+        File.WriteAllText(projects, """[{"code":"AGUA-01","title":"Agua potable"}]""");
+        var minerFile = Path.Combine(folder, "miner-" + Guid.NewGuid().ToString("N") + ".exe");
+        File.WriteAllBytes(minerFile, [1, 2, 3]);
+        var settings = new AppSettings
+        {
+            ProjectCode = "AGUA-01", Nickname = "ana",
+            ServiceControlPort = control, ClientListenPort = listen, MinerApiPort = TestPorts.FreeTcp()
+        };
+        using var backend = BackendStub.Start(TestPorts.FreeTcp(), projects, minerFile);
         using var service = LocalServiceStub.Start(control, MinerStandIn);
         var client = new ServiceIpcClient(control, listen);
+        AppSession.SetProject(null);
         try
         {
-            Assert.StartsWith("ok~iniciar", await client.SendAsync($"iniciar~{MinerStandIn}~{config}~{apiPort}"));
+            var started = await MiningCoordinator.StartAsync(settings, new BackendClient(backend.BaseUrl));
+            Assert.True(started.Started, started.Message);
+            Assert.Equal("Agua potable", AppSession.CurrentProject?.Title);
             Assert.True(MinerProcessProbe.IsRunning("xmrig"));
 
-            HashrateMonitor.Start(apiPort);
+            HashrateMonitor.Start(settings.MinerApiPort);
             Assert.True(await WaitUntil(() => HashrateMonitor.LastValue > 0, TimeSpan.FromSeconds(25)), HashrateMonitor.LastStatus);
             Assert.EndsWith("H/s", HashrateMonitor.LastText);
 
@@ -62,14 +64,17 @@ public class LocalServiceTests
         finally
         {
             HashrateMonitor.Reset();
-            File.Delete(config);
+            AppSession.SetProject(null);
+            Directory.Delete(folder, true);
+            File.Delete(Path.Combine(MinerRuntimeManager.RuntimeDirectory, Path.GetFileName(minerFile)));
+            File.Delete(MinerRuntimeManager.ConfigPath);
         }
     }
 
     [Fact]
     public async Task CommandsFailWithASpanishMessageWhenRefusedOrUnanswered()
     {
-        var (control, listen) = ServicePorts();
+        var (control, listen) = TestPorts.ServicePorts();
         var client = new ServiceIpcClient(control, listen);
         Assert.False(ServiceStatusReader.Read(control).IsRunning);
         var unanswered = await Assert.ThrowsAsync<TimeoutException>(() => client.SendAsync("pause~~~"));

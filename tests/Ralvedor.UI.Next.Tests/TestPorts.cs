@@ -20,4 +20,16 @@ internal static class TestPorts
         using var socket = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         return ((IPEndPoint)socket.Client.LocalEndPoint!).Port;
     }
+
+    /// <summary>The local service's control port and the client's listen port, never equal.</summary>
+    public static (int Control, int Listen) ServicePorts()
+    {
+        var control = FreeUdp();
+        var listen = FreeUdp();
+        while (listen == control)
+        {
+            listen = FreeUdp();
+        }
+        return (control, listen);
+    }
 }
