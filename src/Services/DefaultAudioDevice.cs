@@ -47,17 +47,6 @@ internal static class DefaultAudioDevice
         }
     }
 
-    public static string? RenderDeviceName()
-    {
-        try
-        {
-            using var enumerator = new MMDeviceEnumerator();
-            using var device = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
-            return device.FriendlyName;
-        }
-        catch
-        {
-            return null;
-        }
-    }
+    /// <summary>The default device's name, or null when it cannot be read.</summary>
+    public static string? RenderDeviceName() => Read().Name is { Length: > 0 } name ? name : null;
 }

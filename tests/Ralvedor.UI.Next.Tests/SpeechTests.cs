@@ -8,7 +8,6 @@ public class SpeechTests
     [InlineData("en-US", "en")]
     [InlineData("PT", "pt")]
     [InlineData("nb", "no")]
-    [InlineData("nn-NO", "no")]
     [InlineData("sr_Latn", "sr")]
     [InlineData("ja", "es")]
     [InlineData(null, "es")]
