@@ -1,10 +1,15 @@
 // Stand-in for the Ralvedor backend: projects from a JSON file, miner bootstrap and download,
-// plain translation and computed speech, over HTTP on 127.0.0.1 only.
-using System.Net;
+// plain translation and computed speech, over HTTP on loopback only (http://localhost:<port>).
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
 
 namespace Ralvedor.Stubs.Backend;
 
@@ -12,18 +17,23 @@ public sealed class BackendStub : IDisposable
 {
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
 
-    private readonly HttpListener _listener = new();
+    private readonly WebApplication _app;
     private readonly Dictionary<string, string> _projects;
     private readonly string _minerFile;
 
     private BackendStub(int port, Dictionary<string, string> projects, string minerFile)
     {
-        BaseUrl = $"http://127.0.0.1:{port}";
+        BaseUrl = $"http://localhost:{port}";
         _projects = projects;
         _minerFile = minerFile;
-        _listener.Prefixes.Add(BaseUrl + "/");
-        _listener.Start();
-        _ = Task.Run(AcceptLoopAsync);
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.Logging.ClearProviders();
+        builder.Services.AddSingleton<IHostLifetime, ProcessLifetime>();
+        // 127.0.0.1 and ::1: Kestrel answers any Host header and needs no rights on Windows.
+        builder.WebHost.ConfigureKestrel(kestrel => kestrel.ListenLocalhost(port));
+        _app = builder.Build();
+        _app.Run(HandleAsync);
+        _app.StartAsync().GetAwaiter().GetResult();
     }
 
     public string BaseUrl { get; }
@@ -36,40 +46,27 @@ public sealed class BackendStub : IDisposable
             Path.GetFullPath(minerFile));
     }
 
-    public void Dispose() => _listener.Close();
-
-    private async Task AcceptLoopAsync()
+    public void Dispose()
     {
-        while (true)
-        {
-            HttpListenerContext context;
-            try
-            {
-                context = await _listener.GetContextAsync();
-            }
-            catch (Exception) when (!_listener.IsListening)
-            {
-                return;
-            }
-            _ = Task.Run(() => HandleAsync(context));
-        }
+        _app.StopAsync().GetAwaiter().GetResult();
+        ((IDisposable)_app).Dispose();
     }
 
-    private async Task HandleAsync(HttpListenerContext context)
+    private async Task HandleAsync(HttpContext context)
     {
         var request = context.Request;
-        var path = request.Url!.AbsolutePath.TrimEnd('/');
+        var path = request.Path.Value!.TrimEnd('/');
         (int Status, string Type, byte[] Body) answer;
         try
         {
-            answer = (request.HttpMethod, path) switch
+            answer = (request.Method, path) switch
             {
                 ("GET", _) when path.StartsWith("/api/projects/") =>
                     GetProject(Uri.UnescapeDataString(path["/api/projects/".Length..])),
-                ("POST", "/api/miner/bootstrap") => Bootstrap(ReadBody(request)),
+                ("POST", "/api/miner/bootstrap") => Bootstrap(await ReadBodyAsync(request)),
                 ("GET", "/api/miner/download") => (200, "application/octet-stream", File.ReadAllBytes(_minerFile)),
-                ("POST", "/api/translate") => Translate(ReadBody(request)),
-                ("POST", "/api/tts") => (200, "audio/wav", Speech(ReadBody(request)["text"]?.GetValue<string>() ?? "")),
+                ("POST", "/api/translate") => Translate(await ReadBodyAsync(request)),
+                ("POST", "/api/tts") => (200, "audio/wav", Speech((await ReadBodyAsync(request))["text"]?.GetValue<string>() ?? "")),
                 _ => Json(404, new { error = "not found" })
             };
         }
@@ -83,19 +80,10 @@ public sealed class BackendStub : IDisposable
         }
 
         var response = context.Response;
-        try
-        {
-            response.StatusCode = answer.Status;
-            response.ContentType = answer.Type;
-            response.ContentLength64 = answer.Body.Length;
-            await response.OutputStream.WriteAsync(answer.Body);
-            response.Close();
-        }
-        catch (Exception)
-        {
-            // The client went away; nothing to answer.
-            response.Abort();
-        }
+        response.StatusCode = answer.Status;
+        response.ContentType = answer.Type;
+        response.ContentLength = answer.Body.Length;
+        await response.Body.WriteAsync(answer.Body);
     }
 
     private (int, string, byte[]) GetProject(string code)
@@ -160,11 +148,19 @@ public sealed class BackendStub : IDisposable
 
     private string Canonical(string code) => _projects.Keys.First(key => string.Equals(key, code, StringComparison.OrdinalIgnoreCase));
 
-    private static JsonNode ReadBody(HttpListenerRequest request)
-        => JsonNode.Parse(request.InputStream) ?? throw new JsonException("empty body");
+    private static async Task<JsonNode> ReadBodyAsync(HttpRequest request)
+        => await JsonNode.ParseAsync(request.Body) ?? throw new JsonException("empty body");
 
     private static (int, string, byte[]) Json(int status, object value)
         => (status, "application/json; charset=utf-8", JsonSerializer.SerializeToUtf8Bytes(value));
 
     private sealed record Project(string Code, string Title);
+}
+
+/// <summary>Leaves Ctrl+C and SIGTERM to the process: the host's console lifetime would take them and keep the process.</summary>
+internal sealed class ProcessLifetime : IHostLifetime
+{
+    public Task WaitForStartAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+
+    public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
 }

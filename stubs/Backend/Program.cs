@@ -1,6 +1,6 @@
 // Stand-in for the Ralvedor backend, as a console program:
 //   dotnet run --project stubs/Backend -- [--port 5080] [--projects <projects.json>] --miner <file>
-// Serves on http://127.0.0.1:<port>/ until Enter or Ctrl+C.
+// Serves on http://localhost:<port>/ (127.0.0.1 and ::1) until Enter or Ctrl+C.
 using Ralvedor.Stubs.Backend;
 
 string Option(string name, string fallback)

@@ -6,6 +6,12 @@ using System.Diagnostics;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text.Json;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
 
 namespace Ralvedor.Stubs.Miner;
 
@@ -22,10 +28,10 @@ internal static class Program
             return 1;
         }
         using var document = JsonDocument.Parse(File.ReadAllText(config));
-        Console.WriteLine("pool: " + document.RootElement.GetProperty("pools")[0].GetProperty("url").GetString());
+        var pool = document.RootElement.GetProperty("pools")[0].GetProperty("url").GetString();
         var host = Option("--http-host") is { Length: > 0 } given ? given : "127.0.0.1";
         using var miner = MinerStub.Start(host, port);
-        Console.WriteLine($"API en http://{host}:{port}/2/summary");
+        Console.WriteLine($"API en http://{host}:{port}/2/summary (pool: {pool})");
         Thread.Sleep(Timeout.Infinite);
         return 0;
     }
@@ -34,7 +40,7 @@ internal static class Program
 public sealed class MinerStub : IDisposable
 {
     private const double BurstSeconds = 0.05;
-    private readonly HttpListener _listener = new();
+    private readonly WebApplication _app;
     private readonly Stopwatch _clock = Stopwatch.StartNew();
     // (seconds since start, hashes so far), one a second, kept for the longest window.
     private readonly List<(double Time, long Hashes)> _marks = [(0, 0)];
@@ -44,22 +50,27 @@ public sealed class MinerStub : IDisposable
 
     private MinerStub(string host, int port)
     {
-        _listener.Prefixes.Add($"http://{host}:{port}/");
-        _listener.Start();
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.Logging.ClearProviders();
+        builder.Services.AddSingleton<IHostLifetime, ProcessLifetime>();
+        builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Parse(host), port));
+        _app = builder.Build();
+        _app.Run(AnswerAsync);
+        _app.StartAsync().GetAwaiter().GetResult();
     }
 
     public static MinerStub Start(string host, int port)
     {
         var miner = new MinerStub(host, port);
         new Thread(miner.Hash) { IsBackground = true, Name = "hash" }.Start();
-        _ = miner.ServeAsync();
         return miner;
     }
 
     public void Dispose()
     {
         _stopped = true;
-        _listener.Close();
+        _app.StopAsync().GetAwaiter().GetResult();
+        ((IDisposable)_app).Dispose();
     }
 
     private void Hash()
@@ -118,59 +129,31 @@ public sealed class MinerStub : IDisposable
         }
     }
 
-    private async Task ServeAsync()
+    private async Task AnswerAsync(HttpContext context)
     {
-        while (!_stopped)
+        var request = context.Request;
+        object body;
+        if (request.Method == "GET" && request.Path == "/2/summary")
         {
-            HttpListenerContext context;
+            body = new { hashrate = new { total = new[] { Rate(10), Rate(60), Rate(900) } }, paused = _paused };
+        }
+        else if (request.Method == "POST" && request.Path == "/json_rpc")
+        {
             try
             {
-                context = await _listener.GetContextAsync();
-            }
-            catch (Exception) when (_stopped)
-            {
-                return;
-            }
-            catch (HttpListenerException)
-            {
-                continue;
-            }
-            try
-            {
-                await AnswerAsync(context);
+                using var document = await JsonDocument.ParseAsync(request.Body);
+                _paused = document.RootElement.GetProperty("method").GetString() switch
+                {
+                    "pause" => true,
+                    "resume" => false,
+                    var other => throw new InvalidOperationException("unknown method " + other)
+                };
             }
             catch (Exception ex) when (ex is JsonException or KeyNotFoundException or InvalidOperationException)
             {
                 context.Response.StatusCode = 400;
+                return;
             }
-            catch (HttpListenerException)
-            {
-                // The client went away.
-            }
-            finally
-            {
-                context.Response.Close();
-            }
-        }
-    }
-
-    private async Task AnswerAsync(HttpListenerContext context)
-    {
-        var request = context.Request;
-        object body;
-        if (request.HttpMethod == "GET" && request.Url?.AbsolutePath == "/2/summary")
-        {
-            body = new { hashrate = new { total = new[] { Rate(10), Rate(60), Rate(900) } }, paused = _paused };
-        }
-        else if (request.HttpMethod == "POST" && request.Url?.AbsolutePath == "/json_rpc")
-        {
-            using var document = await JsonDocument.ParseAsync(request.InputStream);
-            _paused = document.RootElement.GetProperty("method").GetString() switch
-            {
-                "pause" => true,
-                "resume" => false,
-                var other => throw new InvalidOperationException("unknown method " + other)
-            };
             body = new { result = "OK" };
         }
         else
@@ -179,6 +162,14 @@ public sealed class MinerStub : IDisposable
             return;
         }
         context.Response.ContentType = "application/json";
-        await context.Response.OutputStream.WriteAsync(JsonSerializer.SerializeToUtf8Bytes(body));
+        await context.Response.Body.WriteAsync(JsonSerializer.SerializeToUtf8Bytes(body));
     }
+}
+
+/// <summary>Leaves Ctrl+C and SIGTERM to the process: the host's console lifetime would take them and keep the process.</summary>
+internal sealed class ProcessLifetime : IHostLifetime
+{
+    public Task WaitForStartAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+
+    public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
 }

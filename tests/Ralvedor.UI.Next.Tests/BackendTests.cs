@@ -21,8 +21,10 @@ public sealed class BackendTests : IDisposable
         // A unique name, so the runtime folder holds no earlier copy.
         _minerFile = Path.Combine(_folder, "miner-" + Guid.NewGuid().ToString("N") + ".bin");
         File.WriteAllBytes(_minerFile, RandomNumberGenerator.GetBytes(4096));
-        _stub = BackendStub.Start(TestPorts.FreeTcp(), projects, _minerFile);
-        _backend = new BackendClient(_stub.BaseUrl);
+        var port = TestPorts.FreeTcp();
+        _stub = BackendStub.Start(port, projects, _minerFile);
+        // The form of the default BackendBaseUrl.
+        _backend = new BackendClient("http://localhost:" + port);
         AppSession.SetProject(null);
     }
 
