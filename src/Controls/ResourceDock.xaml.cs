@@ -26,12 +26,23 @@ public partial class ResourceDock : UserControl
         _timer.Tick += (_, _) => Refresh();
 
         // El monitor y la sesión avisan desde otro hilo; el dock solo se toca en el suyo.
-        Loaded += (_, _) => { ApplyLayout(); Refresh(); _timer.Start(); };
-        Unloaded += (_, _) => _timer.Stop();
         // Invoke blocks the raising thread until the destination is redrawn; hashrate updates are
-        // only queued so the monitor never waits on the UI.
-        AppSession.ProjectChanged += (_, _) => Dispatcher.Invoke(RefreshDestination);
-        HashrateMonitor.Updated += (_, _) => Dispatcher.BeginInvoke(new Action(RefreshHashrate));
+        // only queued so the monitor never waits on the UI. Both are static events, so the dock
+        // listens only while it is loaded and an unloaded dock is not kept alive by them.
+        EventHandler projectChanged = (_, _) => Dispatcher.Invoke(RefreshDestination);
+        EventHandler hashrateUpdated = (_, _) => Dispatcher.BeginInvoke(new Action(RefreshHashrate));
+        Loaded += (_, _) =>
+        {
+            AppSession.ProjectChanged += projectChanged;
+            HashrateMonitor.Updated += hashrateUpdated;
+            ApplyLayout(); Refresh(); _timer.Start();
+        };
+        Unloaded += (_, _) =>
+        {
+            _timer.Stop();
+            AppSession.ProjectChanged -= projectChanged;
+            HashrateMonitor.Updated -= hashrateUpdated;
+        };
 
         ApplyLayout();
         Refresh();

@@ -95,7 +95,7 @@ internal static partial class SpeechService
             }
 
             synthesizer.Voice = voice;
-            Windows.Media.SpeechSynthesis.SpeechSynthesisStream stream = synthesizer
+            using Windows.Media.SpeechSynthesis.SpeechSynthesisStream stream = synthesizer
                 .SynthesizeTextToStreamAsync(text)
                 .AsTask()
                 .GetAwaiter()

@@ -135,20 +135,21 @@ internal static partial class SpeechService
         }
         lock (Gate)
         {
-            var prepared = TryConfiguredVoice(text, voiceId, out path, out error);
+            var prepared = TryConfiguredVoice(text, voiceId, language, out path, out error);
             if (prepared) Log("prueba de voz: " + ActiveVoiceName);
             return prepared;
         }
     }
 
-    private static bool TryConfiguredVoice(string text, string voiceId, out string path, out string error)
+    private static bool TryConfiguredVoice(string text, string voiceId, string? language,
+                                           out string path, out string error)
     {
         if (voiceId.StartsWith("sapi:", StringComparison.OrdinalIgnoreCase))
             return TrySapiWavById(text, voiceId[5..], out path, out error);
         if (voiceId.StartsWith("onecore:", StringComparison.OrdinalIgnoreCase))
             return TryOneCoreWav(text, voiceId[8..], out path, out error, true);
         if (string.Equals(voiceId, OnlineVoiceId, StringComparison.OrdinalIgnoreCase))
-            return TryOnlineWav(text, TranslationService.CurrentLanguage, out path, out error);
+            return TryOnlineWav(text, language ?? TranslationService.CurrentLanguage, out path, out error);
         path = ""; error = "La voz elegida ya no esta instalada.";
         return false;
     }

@@ -75,7 +75,7 @@ internal static partial class SpeechService
             var chosen = (App.Settings.SpeechVoiceId ?? "").Trim();
             // If the chosen voice fails, its error is dropped and the language chain below runs.
             if (chosen.Length > 0 &&
-                TryConfiguredVoice(text, chosen, out wavPath, out var chosenError))
+                TryConfiguredVoice(text, chosen, desired, out wavPath, out var chosenError))
             {
                 Log($"voz elegida: {ActiveVoiceName}");
                 return true;

@@ -271,13 +271,15 @@ public partial class MinersView : UserControl
     }
 
     /// <summary>
-    /// Registration is changed before settings. If it throws, the settings stay as they were and
-    /// only the checkbox is reverted.
+    /// Registration is changed before settings. If it or the save throws, registration, both
+    /// settings and both checkboxes go back to the values captured before the change.
     /// </summary>
     private void StartWithWindows_Changed(object sender, RoutedEventArgs e)
     {
         if (_suppressStartupToggle) return;
         bool enabled = StartWithWindowsCheckBox.IsChecked == true;
+        var oldMining = App.Settings.StartMiningWithWindows;
+        var oldStartup = App.Settings.StartWithWindows;
         try
         {
             StartupRegistration.SetEnabled(enabled);
@@ -299,9 +301,14 @@ public partial class MinersView : UserControl
         }
         catch (Exception ex)
         {
+            // The setting changes only after registration did, so it tells whether to undo that.
+            if (App.Settings.StartWithWindows != oldStartup) StartupRegistration.SetEnabled(oldStartup);
             _suppressStartupToggle = true;
             StartWithWindowsCheckBox.IsChecked = !enabled;
+            StartMiningWithWindowsCheckBox.IsChecked = oldMining;
             _suppressStartupToggle = false;
+            App.Settings.StartMiningWithWindows = oldMining;
+            App.Settings.StartWithWindows = oldStartup;
             ActionStatusText.Text = "No se pudo cambiar el arranque automático: " + ex.Message;
             ActionStatusText.SetResourceReference(TextBlock.ForegroundProperty, "DangerTextBrush");
         }
@@ -309,7 +316,8 @@ public partial class MinersView : UserControl
 
     /// <summary>
     /// Enabling automatic mining also forces startup on. Disabling it leaves startup as it is. On
-    /// failure, both checkboxes and both settings go back to the values captured before the change.
+    /// failure, registration, both checkboxes and both settings go back to the values captured
+    /// before the change.
     /// </summary>
     private void StartMiningWithWindows_Changed(object sender, RoutedEventArgs e)
     {
@@ -336,6 +344,8 @@ public partial class MinersView : UserControl
         }
         catch (Exception ex)
         {
+            // The setting changes only after registration did, so it tells whether to undo that.
+            if (App.Settings.StartWithWindows != oldStartup) StartupRegistration.SetEnabled(oldStartup);
             _suppressStartupToggle = true;
             StartMiningWithWindowsCheckBox.IsChecked = oldMining;
             StartWithWindowsCheckBox.IsChecked = oldStartup;
