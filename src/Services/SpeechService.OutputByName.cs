@@ -1,10 +1,10 @@
 namespace Ralvedor.UI.Next.Services;
 
-
 internal static partial class SpeechService
 {
-    /// <summary>名前で出力先を選ぶ。Description の完全一致 → デバイス名(括弧前)の一致の順。
-    /// 見つからなければ -1(既定の出力先を使用する)。</summary>
+    /// <summary>Picks an output by name: an exact Description match first, then a match of the
+    /// device name (the part before the parenthesis). -1 when none is found (the default output
+    /// is used).</summary>
     private static int FindOutput(dynamic outputs, int count, string preferred)
     {
         if (string.IsNullOrWhiteSpace(preferred))
@@ -14,13 +14,14 @@ internal static partial class SpeechService
 
         string want = preferred.Trim();
 
-        // 1) Description の完全一致(大文字小文字無視)
+        // 1) exact Description match (case-insensitive)
         for (int i = 0; i < count; i++)
         {
             if (string.Equals(Description(outputs[i]).Trim(), want, StringComparison.OrdinalIgnoreCase)) return i;
         }
 
-        // 2) デバイス名(括弧前)の一致。仮想の出力は除き、候補が 1 件のときだけ採用する。
+        // 2) device name (before the parenthesis) match. Virtual outputs are left out, and it is
+        // taken only when there is exactly one candidate.
         string head = HeadOf(want);
         // Heads of two characters or fewer are too short to pick a device, so the default output
         // is used.
