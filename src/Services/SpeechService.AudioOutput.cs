@@ -19,7 +19,7 @@ internal static partial class SpeechService
             }
 
             string wanted = DefaultAudioDevice.RenderDeviceName();
-            dynamic chosen = FindOutput(outputs, count, wanted);
+            int chosen = FindOutput(outputs, count, wanted);
             // Fallback when the Windows default device isn't found among the outputs.
             if (chosen < 0)
                 chosen = FindPhysicalOutput(outputs, count);

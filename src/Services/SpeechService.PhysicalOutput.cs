@@ -1,7 +1,5 @@
 using System;
-using System.ComponentModel;
 using System.Linq;
-using System.Windows;
 
 namespace Ralvedor.UI.Next.Services
 {
@@ -14,7 +12,7 @@ namespace Ralvedor.UI.Next.Services
         {
             for (int i = 0; i < count; i++)
             {
-                dynamic description = Description(outputs[i]);
+                string description = Description(outputs[i]);
                 if (!IsVirtual(description))
                 {
                     if (description.Contains("altavoces", StringComparison.OrdinalIgnoreCase) || description.Contains("speakers", StringComparison.OrdinalIgnoreCase) || description.Contains("auriculares", StringComparison.OrdinalIgnoreCase) || description.Contains("headphones", StringComparison.OrdinalIgnoreCase))
@@ -60,11 +58,11 @@ namespace Ralvedor.UI.Next.Services
             }
 
             string text = language.Trim().ToLowerInvariant();
-            int num = text.IndexOf('-');
+            int hyphen = text.IndexOf('-');
             // A hyphen at index 0 is ignored, so "-x" stays whole, while "pt-br" becomes "pt".
-            if (num > 0)
+            if (hyphen > 0)
             {
-                text = text.Substring(0, num);
+                text = text.Substring(0, hyphen);
             }
             if (text == "nb" || text == "nn")
             {

@@ -1,6 +1,3 @@
-using Windows.Media.SpeechSynthesis;
-using Windows.Storage.Streams;
-
 namespace Ralvedor.UI.Next.Services;
 
 internal static partial class SpeechService
@@ -33,8 +30,7 @@ internal static partial class SpeechService
             // SAPI Rate 0 is normal speed (range -10..10) and Volume 100 is full (range 0..100).
             voice.Rate = 0;
             voice.Volume = 100;
-            string renderError = string.Empty;
-            if (TryRenderWav(voice, text, out path, out renderError))
+            if (TryRenderWav(voice, text, out path, out string renderError))
                 return true;
             error = "No se pudo generar la voz: " + renderError;
             return false;
@@ -76,11 +72,9 @@ internal static partial class SpeechService
                 // The first matching id decides; if it cannot be assigned, later duplicates are
                 // not tried and the "not available" error is returned.
                 if (!AssignVoice(voice, candidate)) break;   // no disponible
-                dynamic current = _voice;
-                current.Rate = 0;
-                current.Volume = 100;
-                string renderError = string.Empty;
-                if (TryRenderWav(current, text, out path, out renderError)) return true;
+                voice.Rate = 0;
+                voice.Volume = 100;
+                if (TryRenderWav(voice, text, out path, out string renderError)) return true;
                 error = "No se pudo generar la voz: " + renderError;
                 return false;
             }

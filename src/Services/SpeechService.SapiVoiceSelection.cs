@@ -18,13 +18,12 @@ internal static partial class SpeechService
             // match later in the list wins.
             for (var index = 0; index < count; index++)
             {
-                var description = voices.Item(index);
-                int languageId = ReadLanguageId(description);
+                var token = voices.Item(index);
+                int languageId = ReadLanguageId(token);
                 if (languageId > 0 && ids.Contains(languageId))
                 {
-                    var assigned = AssignVoice(voice, description);
                     // If assignment fails, keep scanning.
-                    if (assigned)
+                    if (AssignVoice(voice, token))
                     {
                         return true;
                     }
@@ -34,14 +33,13 @@ internal static partial class SpeechService
             {
                 for (var index = 0; index < count; index++)
                 {
-                    var description = voices.Item(index);
-                    int languageId = ReadLanguageId(description);
+                    var token = voices.Item(index);
+                    int languageId = ReadLanguageId(token);
                     // The low 10 bits of a Windows language id hold the main language, so 0x0809
                     // and 0x0409 both give 0x09 and match either English locale.
                     if (languageId > 0 && (languageId & 0x3ff) == primaryId)
                     {
-                        var assigned = AssignVoice(voice, description);
-                        if (assigned)
+                        if (AssignVoice(voice, token))
                         {
                             return true;
                         }
@@ -52,12 +50,11 @@ internal static partial class SpeechService
             {
                 for (var index = 0; index < count; index++)
                 {
-                    var description = voices.Item(index);
-                    string text = (string)description.GetDescription() ?? string.Empty;
+                    var token = voices.Item(index);
+                    string text = (string)token.GetDescription() ?? string.Empty;
                     if (hints.Any(hint => text.Contains(hint, StringComparison.OrdinalIgnoreCase)))
                     {
-                        var assigned = AssignVoice(voice, description);
-                        if (assigned)
+                        if (AssignVoice(voice, token))
                         {
                             return true;
                         }

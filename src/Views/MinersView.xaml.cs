@@ -486,8 +486,7 @@ public partial class MinersView : UserControl
             _                                   => ("EN ESPERA", "SurfaceSoftBrush", "TextMutedBrush")
         };
 
-        var stateTextUi = TranslationService.TranslateCached(text);
-        ResourceStateText.Text = stateTextUi;
+        ResourceStateText.Text = TranslationService.TranslateCached(text);
         ResourceStateBadge.SetResourceReference(Border.BackgroundProperty, bgKey);
         ResourceStateText.SetResourceReference(TextBlock.ForegroundProperty, fgKey);
         ResourceDetailText.Text = status.Detail;
