@@ -1,6 +1,6 @@
 using System.Threading.Tasks;
 
-namespace  Ralvedor.UI.Next.Services;
+namespace Ralvedor.UI.Next.Services;
 
 public interface IDialogHost
 {

@@ -2,6 +2,8 @@ using System.IO;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
+using Windows.Media.SpeechSynthesis;
+using Windows.Storage.Streams;
 
 namespace Ralvedor.UI.Next.Services;
 
@@ -72,9 +74,9 @@ internal static partial class SpeechService
         error = string.Empty;
         try
         {
-            using Windows.Media.SpeechSynthesis.SpeechSynthesizer synthesizer = new();
-            Windows.Media.SpeechSynthesis.VoiceInformation voice = null;
-            foreach (Windows.Media.SpeechSynthesis.VoiceInformation candidate in Windows.Media.SpeechSynthesis.SpeechSynthesizer.AllVoices)
+            using SpeechSynthesizer synthesizer = new();
+            VoiceInformation voice = null;
+            foreach (VoiceInformation candidate in SpeechSynthesizer.AllVoices)
             {
                 // By Id the whole Id must match. By language "es" matches "es-ES" or "es-MX" but
                 // not a bare "es". The first match in AllVoices order is used.
@@ -95,7 +97,7 @@ internal static partial class SpeechService
             }
 
             synthesizer.Voice = voice;
-            using Windows.Media.SpeechSynthesis.SpeechSynthesisStream stream = synthesizer
+            using SpeechSynthesisStream stream = synthesizer
                 .SynthesizeTextToStreamAsync(text)
                 .AsTask()
                 .GetAwaiter()
@@ -125,14 +127,14 @@ internal static partial class SpeechService
         }
     }
 
-    private static byte[] ReadSpeechStream(Windows.Media.SpeechSynthesis.SpeechSynthesisStream stream)
+    private static byte[] ReadSpeechStream(SpeechSynthesisStream stream)
     {
         // LoadAsync takes a uint count. The whole stream is loaded in one call so ReadBytes can
         // fill the array.
         uint size = (uint)stream.Size;
         byte[] data = new byte[(int)size];
-        using Windows.Storage.Streams.IInputStream input = stream.GetInputStreamAt(0);
-        using Windows.Storage.Streams.DataReader reader = new(input);
+        using IInputStream input = stream.GetInputStreamAt(0);
+        using DataReader reader = new(input);
         // GetResult rethrows the original exception, not an AggregateException, so callers see its
         // real type and message.
         reader

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
-using System.Windows;
-using Microsoft.Win32;
 
 namespace Ralvedor.UI.Next.Services;
 
